@@ -1,0 +1,11 @@
+using System;
+using System.Windows;
+
+namespace TaskManPerf {
+    public static class Program {
+        [STAThread]
+        public static void Main() {
+            new Application().Run(new MainWindow());
+        }
+    }
+}
