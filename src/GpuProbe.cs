@@ -50,6 +50,19 @@ namespace TaskManPerf {
         }
 
         private Sample Read() {
+            // Engine instances belong to processes, so they are listed again on every read: engines
+            // of new processes are added and those of exited processes dropped. A new counter's
+            // first NextValue below only sets its baseline.
+            try {
+                var live = new HashSet<string>();
+                foreach (string n in new PerformanceCounterCategory("GPU Engine").GetInstanceNames()) {
+                    var m = Regex.Match(n, @"phys_(\d+)");
+                    if (m.Success && int.Parse(m.Groups[1].Value) == _idx && !Regex.IsMatch(n, @"engtype_(GDI|LegacyOverlay|Security|VR)")) live.Add(n);
+                }
+                _util.RemoveAll(c => { if (live.Contains(c.InstanceName)) return false; c.Dispose(); return true; });
+                foreach (var c in _util) live.Remove(c.InstanceName);
+                foreach (string n in live) { try { _util.Add(new PerformanceCounter("GPU Engine", "Utilization Percentage", n, true)); } catch { } }
+            } catch { }
             double usage = 0;
             foreach (var c in _util) {
                 try { usage += c.NextValue(); } catch { }

@@ -92,7 +92,7 @@ public class MainWindow : Window {
     private double _menuArm, _menuSilent;
     private bool _menuShown;
     private bool _menuSticky;   // settings opened by a click stay open until clicked closed
-    private bool _menuSuppress; // no hover open after a double-click until the pointer leaves the title
+    private bool _menuSuppress; // no hover open after a double-click or a closing click until the pointer leaves the title
     private Image _ttlLogo;
     private bool _tiny;
     private bool _widthPinned;
@@ -253,7 +253,7 @@ public class MainWindow : Window {
             // A click either OPENS the settings or, if they are already open, closes them.
             // Moves and double-clicks never do either.
             if (moved || dblGesture) { dblGesture = false; return; }
-            if (_menuShown) { HideMenu(); clickOpened = false; return; }
+            if (_menuShown) { HideMenu(); clickOpened = false; _menuSuppress = true; return; }
             _menuSticky = true;
             ShowMenu(true);
             // ShowMenu refuses while the header is hidden, so clickOpened records whether the menu
@@ -536,11 +536,13 @@ public class MainWindow : Window {
     }
 
     private void FadeBtns(double to) {
+        // A fade to 0 marks the buttons hidden at once, so a ShowBtns during the fade restarts them.
+        if (to == 0.0) _btnsVisible = false;
         DoubleAnimation a = new DoubleAnimation(to, TimeSpan.FromMilliseconds(300));
         a.Completed += delegate {
-            // The buttons only stop taking clicks when a fade to 0 finishes, so they never swallow
-            // clicks while invisible.
-            if (to == 0.0) { SetBtnsHit(false); _btnsVisible = false; }
+            // The buttons only stop taking clicks when a fade to 0 finishes and no ShowBtns came
+            // in meanwhile, so they never swallow clicks while invisible.
+            if (to == 0.0 && !_btnsVisible) SetBtnsHit(false);
         };
         _btnPanel.BeginAnimation(UIElement.OpacityProperty, a);
     }
@@ -619,12 +621,12 @@ public class MainWindow : Window {
     // animation EXACTLY - same easing, same timeline, started in the same places -
     // so the rounding never disappears on one side while the band is still animating.
     private void AnimateWindowChrome(bool shown) {
-        // gap matches the 32 px that SetChromeHeight removes while the header is hidden. The
-        // animation and the settled height therefore end on the same value.
-        double y1 = FitLocal(), gap = 32.0;
-        double to = shown ? y1 : y1 - gap;
+        // The start height and gap match SetChromeHeight's (window height, less 32 px while the
+        // header is hidden), so the animation and the settled height end on the same value.
+        double y1 = ActualHeight > 0 ? ActualHeight / _scale : FitLocal(), gap = 32.0;
+        double to = shown ? y1 : Math.Max(21.0, y1 - gap);
         // From here y1 holds the translate offset, no longer the height.
-        y1 = shown ? 0 : gap * _scale;  // visual offset - the scale also scales TranslateTransform
+        y1 = shown ? 0 : gap;  // unscaled offset - the layout scale also scales the TranslateTransform
         CubicEase ease = new CubicEase { EasingMode = EasingMode.EaseInOut };
         DoubleAnimation h = new DoubleAnimation(to, TimeSpan.FromMilliseconds(360)) { EasingFunction = ease };
         // Clearing the animation lets the local Height set by SetChromeHeight take effect.
@@ -792,14 +794,16 @@ public class MainWindow : Window {
     }
 
     /// <summary>
-    /// A press anywhere outside the open menu closes it. Presses inside pass through to the menu's
-    /// own handlers.
+    /// A press anywhere outside the open menu and the title closes it. Presses inside pass through
+    /// to the menu's own handlers.
     /// </summary>
     protected override void OnPreviewMouseLeftButtonDown(MouseButtonEventArgs e) {
         base.OnPreviewMouseLeftButtonDown(e);
         if (!_menuShown || _menu == null) return;
         Rect r = RectOf(_menu);
         if (!r.IsEmpty && r.Contains(e.GetPosition(this))) return;
+        // A press on the title is left to the title's own mouse-up, which closes the menu.
+        if (_ttl != null && _ttl.Parent is UIElement && ((UIElement)_ttl.Parent).IsMouseOver) return;
         HideMenu();
     }
     /// <summary>
@@ -881,7 +885,8 @@ public class MainWindow : Window {
                 if (_menuArm >= 0.25) { _menuSticky = false; ShowMenu(false); }
             } else {
                 _menuArm = 0;
-                // The double-click suppression lasts until the pointer has left the title.
+                // The suppression after a double-click or closing click lasts until the pointer has
+                // left the title.
                 if (!r0.IsEmpty && !hoverSubject) _menuSuppress = false;
             }
             if (_menuShown) {

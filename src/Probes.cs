@@ -65,7 +65,7 @@ namespace TaskManPerf {
                                 // The first module with a real vendor name supplies both vendor
                                 // and speed. Placeholder or all-hex values are skipped.
                                 if (m.Length > 0 && m.IndexOf("unknown", StringComparison.OrdinalIgnoreCase) < 0 && m.IndexOf("not specified", StringComparison.OrdinalIgnoreCase) < 0
-                                    && !Regex.IsMatch(m, @"^[0-9x\s]+$") && mfr.Length == 0) { mfr = m; speed = sp; }
+                                    && !Regex.IsMatch(m, @"^[0-9A-Fa-fx\s]+$") && mfr.Length == 0) { mfr = m; speed = sp; }
                                 // If no module has a usable vendor, the first reported speed is
                                 // still kept.
                                 if (speed.Length == 0 && sp.Length > 0) speed = sp;
