@@ -701,7 +701,7 @@ public class MainWindow : Window {
             if (wParam.ToInt32() == 1) { ToggleHotkey(); handled = true; }
             return IntPtr.Zero;
         }
-        if (msg != 0x0084) return IntPtr.Zero;
+        if (msg != WM_NCHITTEST) return IntPtr.Zero;
         try {
             // The cursor position arrives packed in lParam, x in the low word and y in the high
             // word. Casting each word to short keeps the sign, because on a monitor left of or
@@ -715,8 +715,8 @@ public class MainWindow : Window {
             // point that is both left and top resizes diagonally.
             bool left = p.X < 7, right = p.X > ActualWidth - 7, top = p.Y < 7, bottom = p.Y > ActualHeight - 7;
             int ht = 0;
-            if (left && top) ht = 13; else if (right && top) ht = 14; else if (left && bottom) ht = 16; else if (right && bottom) ht = 17;
-            else if (left) ht = 10; else if (right) ht = 11; else if (top) ht = 12; else if (bottom) ht = 15;
+            if (left && top) ht = HTTOPLEFT; else if (right && top) ht = HTTOPRIGHT; else if (left && bottom) ht = HTBOTTOMLEFT; else if (right && bottom) ht = HTBOTTOMRIGHT;
+            else if (left) ht = HTLEFT; else if (right) ht = HTRIGHT; else if (top) ht = HTTOP; else if (bottom) ht = HTBOTTOM;
             // A zero result falls through to the default, so the interior keeps normal client
             // hit-testing.
             if (ht != 0) { handled = true; return new IntPtr(ht); }
@@ -787,9 +787,8 @@ public class MainWindow : Window {
         try {
             if (!Topmost) return;
             IntPtr h = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-            // The flags are SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE and -1 is HWND_TOPMOST. Only
-            // the z-order changes: position, size and focus are left alone.
-            if (h != IntPtr.Zero) SetWindowPos(h, (IntPtr)(-1), 0, 0, 0, 0, 0x0003 | 0x0010);
+            // Only the z-order changes: position, size and focus are left alone.
+            if (h != IntPtr.Zero) SetWindowPos(h, HwndTopmost, 0, 0, 0, 0, SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE);
         } catch { }
     }
 
