@@ -187,7 +187,7 @@ public class MainWindow : Window {
     }
 
     public MainWindow() {
-        Title = "PERFMAN 4.13";
+        Title = "PERFMAN " + Version;
         // MakeLogo returns null if the image cannot be decoded, and the window then has no icon.
         Icon = MakeLogo();
         Width = 400; MinWidth = 250; MinHeight = 240;
@@ -310,7 +310,7 @@ public class MainWindow : Window {
         }
         _ttl.Children.Add(new TextBlock { Text = "PERFMAN", Foreground = Accent, FontSize = 13, FontWeight = FontWeights.SemiBold,
             VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis });
-        _ttl.Children.Add(new TextBlock { Text = "  4.13", Foreground = GrayText, FontSize = 12, FontWeight = FontWeights.SemiBold,
+        _ttl.Children.Add(new TextBlock { Text = "  " + Version, Foreground = GrayText, FontSize = 12, FontWeight = FontWeights.SemiBold,
             VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 2, 0, 0), TextTrimming = TextTrimming.CharacterEllipsis });
         drag.Child = _ttl;
         hdr.Children.Add(drag);
