@@ -105,8 +105,7 @@ namespace TaskManPerf {
                 // Sorting by physical index keeps the adapters in a stable order. That order is
                 // matched by position against the WMI lists below.
                 var phys = new SortedDictionary<int, List<string>>();
-                foreach (string inst in cat.GetInstanceNames()) {
-                    string n = inst;
+                foreach (string n in cat.GetInstanceNames()) {
                     // These engine types are left out of the load sum.
                     if (Regex.IsMatch(n, @"engtype_(GDI|LegacyOverlay|Security|VR)"))
                         continue;

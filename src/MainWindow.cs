@@ -510,7 +510,7 @@ public class MainWindow : Window {
     private void PaintPin() {
         if (_pinBtn == null) return;
         _pinBtn.BorderBrush = Topmost ? Accent : EdgeBrush;
-        _pinBtn.Background = Topmost ? new SolidColorBrush(Color.FromArgb(30, 0x4C, 0xC2, 0xFF)) : (Brush)Brushes.Transparent;
+        _pinBtn.Background = Topmost ? new SolidColorBrush(Color.FromArgb(30, 0x4C, 0xC2, 0xFF)) : Brushes.Transparent;
         if (_pinTxt != null) _pinTxt.Foreground = Topmost ? Accent : GrayText;
     }
 
@@ -1039,8 +1039,8 @@ public class MainWindow : Window {
         _probes = new List<IProbe>();
         _probes.Add(new CpuProbe());
         _probes.Add(new MemoryProbe());
-        foreach (string d in Instances("PhysicalDisk").Where(x => x != "_Total")) { string name = d; _probes.Add(new DiskProbe(name)); }
-        foreach (string n in NetProbe.ActiveInstances(Instances("Network Interface"))) { string name = n; _probes.Add(new NetProbe(name)); }
+        foreach (string d in Instances("PhysicalDisk").Where(x => x != "_Total")) _probes.Add(new DiskProbe(d));
+        foreach (string n in NetProbe.ActiveInstances(Instances("Network Interface"))) _probes.Add(new NetProbe(n));
         foreach (GpuProbe g in GpuProbe.Discover()) _probes.Add(g);
     }
 
@@ -1106,7 +1106,7 @@ public class MainWindow : Window {
     private void PaintWhite() {
         if (_whiteBtn == null) return;
         _whiteBtn.BorderBrush = _whiteBg ? Accent : EdgeBrush;
-        _whiteBtn.Background = _whiteBg ? new SolidColorBrush(Color.FromArgb(30, 0x4C, 0xC2, 0xFF)) : (Brush)Brushes.Transparent;
+        _whiteBtn.Background = _whiteBg ? new SolidColorBrush(Color.FromArgb(30, 0x4C, 0xC2, 0xFF)) : Brushes.Transparent;
         _whiteTxt.Foreground = _whiteBg ? Accent : GrayText;
     }
 
@@ -1133,7 +1133,7 @@ public class MainWindow : Window {
     private void PaintBig() {
         if (_bigBtn == null) return;
         _bigBtn.BorderBrush = _big ? Accent : EdgeBrush;
-        _bigBtn.Background = _big ? new SolidColorBrush(Color.FromArgb(30, 0x4C, 0xC2, 0xFF)) : (Brush)Brushes.Transparent;
+        _bigBtn.Background = _big ? new SolidColorBrush(Color.FromArgb(30, 0x4C, 0xC2, 0xFF)) : Brushes.Transparent;
         _bigTxt.Foreground = _big ? Accent : GrayText;
     }
 
@@ -1145,7 +1145,7 @@ public class MainWindow : Window {
         if (allC == _smallLit) return;
         _smallLit = allC;
         _smallBtn.BorderBrush = allC ? Accent : EdgeBrush;
-        _smallBtn.Background = allC ? new SolidColorBrush(Color.FromArgb(30, 0x4C, 0xC2, 0xFF)) : (Brush)Brushes.Transparent;
+        _smallBtn.Background = allC ? new SolidColorBrush(Color.FromArgb(30, 0x4C, 0xC2, 0xFF)) : Brushes.Transparent;
         _smallTxt.Foreground = allC ? Accent : GrayText;
     }
 
