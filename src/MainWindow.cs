@@ -867,7 +867,7 @@ public class MainWindow : Window {
             Point mp = Mouse.GetPosition(this);
             Rect r0 = RectOf(_ttl);
             Rect r1 = _menuShown ? RectOf(_menu) : Rect.Empty;
-            bool hoverSubject = !r0.IsEmpty && r0.Contains(mp);   // the TITLE panel only - never hot-corners or top strip
+            bool hoverTitle = !r0.IsEmpty && r0.Contains(mp);   // the TITLE panel only - never hot-corners or top strip
             bool hoverMenu = !r1.IsEmpty && r1.Contains(mp);
             // The corridor spanning both the title and the menu, from the window top to the menu
             // bottom, counts as hovering the menu. Crossing the gap between them therefore does
@@ -876,7 +876,7 @@ public class MainWindow : Window {
                 double xl = Math.Min(r0.Left, r1.Left), xr = Math.Max(r0.Right, r1.Right);
                 hoverMenu = mp.X >= xl && mp.X <= xr && mp.Y >= 0 && mp.Y <= r1.Bottom;
             }
-            if (hoverSubject && !_menuShown && !_menuSuppress) {
+            if (hoverTitle && !_menuShown && !_menuSuppress) {
                 // dwell: the pointer must rest on the title ~0.25 s before the settings open,
                 // so a pointer that merely passes across the header on the way down or up
                 // never opens them by itself. Only a deliberate left-click opens immediately.
@@ -886,11 +886,11 @@ public class MainWindow : Window {
                 _menuArm = 0;
                 // The suppression after a double-click or closing click lasts until the pointer has
                 // left the title.
-                if (!r0.IsEmpty && !hoverSubject) _menuSuppress = false;
+                if (!r0.IsEmpty && !hoverTitle) _menuSuppress = false;
             }
             if (_menuShown) {
                 if (_menuSticky) { /* opened by a click: settings stay until a click closes them */ }
-                else if (hoverSubject || hoverMenu) _menuSilent = 0;
+                else if (hoverTitle || hoverMenu) _menuSilent = 0;
                 else { _menuSilent += dt; if (_menuSilent >= 0.26) HideMenu(); }  // ~3 ticks at 100 ms
                 UpdateSmallLit();
             }

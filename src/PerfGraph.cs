@@ -173,11 +173,11 @@ namespace TaskManPerf
                 CornerRadius = new CornerRadius(6), Background = bg,
                 Padding = new Thickness(8,4,10,6) };
             // Right-side rim in a darkened accent, layered over the panel.
-            var fillBrush = new SolidColorBrush(Color.FromRgb(
+            var rimBrush = new SolidColorBrush(Color.FromRgb(
                 (byte)(color.R*0.30), (byte)(color.G*0.30), (byte)(color.B*0.30)));
-            fillBrush.Freeze();
+            rimBrush.Freeze();
             var rim = new Border {
-                BorderBrush = fillBrush,
+                BorderBrush = rimBrush,
                 BorderThickness = new Thickness(0,0,3,0),
                 CornerRadius = new CornerRadius(7),
                 Margin = new Thickness(0,0,1,0),

@@ -58,7 +58,7 @@ namespace TaskManPerf {
                             int next = Marshal.ReadInt32(p, 0);
                             // Each record has fixed field offsets as read here. kt and ut are
                             // kernel and user time in 100 ns ticks.
-                            long kt = Marshal.ReadInt64(p, 40), ut = Marshal.ReadInt64(p, 48);
+                            long ut = Marshal.ReadInt64(p, 40), kt = Marshal.ReadInt64(p, 48);
                             int nameLen = Marshal.ReadInt16(p, 56);
                             IntPtr namePtr = Marshal.ReadIntPtr(p, 64);
                             int pid = Marshal.ReadInt32(p, 80);
