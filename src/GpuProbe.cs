@@ -13,6 +13,8 @@ namespace TaskManPerf {
     /// load figure, and an optional pair of dedicated-memory counters is attached.
     /// </summary>
     public class GpuProbe : IProbe {
+        // Engine types left out of the load sum, both at discovery and when engines are re-listed.
+        private const string ExcludedEngines = @"engtype_(GDI|LegacyOverlay|Security|VR)";
         private int _idx;
         private string _name;
         private List<PerformanceCounter> _util;
@@ -57,7 +59,7 @@ namespace TaskManPerf {
                 var live = new HashSet<string>();
                 foreach (string n in new PerformanceCounterCategory("GPU Engine").GetInstanceNames()) {
                     var m = Regex.Match(n, @"phys_(\d+)");
-                    if (m.Success && int.Parse(m.Groups[1].Value) == _idx && !Regex.IsMatch(n, @"engtype_(GDI|LegacyOverlay|Security|VR)")) live.Add(n);
+                    if (m.Success && int.Parse(m.Groups[1].Value) == _idx && !Regex.IsMatch(n, ExcludedEngines)) live.Add(n);
                 }
                 _util.RemoveAll(c => { if (live.Contains(c.InstanceName)) return false; c.Dispose(); return true; });
                 foreach (var c in _util) live.Remove(c.InstanceName);
@@ -107,7 +109,7 @@ namespace TaskManPerf {
                 var phys = new SortedDictionary<int, List<string>>();
                 foreach (string n in cat.GetInstanceNames()) {
                     // These engine types are left out of the load sum.
-                    if (Regex.IsMatch(n, @"engtype_(GDI|LegacyOverlay|Security|VR)"))
+                    if (Regex.IsMatch(n, ExcludedEngines))
                         continue;
                     var m = Regex.Match(n, @"phys_(\d+)");
                     // Instances with no phys_N tag cannot be grouped by adapter, so they are
