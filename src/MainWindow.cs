@@ -802,7 +802,7 @@ public class MainWindow : Window {
         Rect r = RectOf(_menu);
         if (!r.IsEmpty && r.Contains(e.GetPosition(this))) return;
         // A press on the title is left to the title's own mouse-up, which closes the menu.
-        if (_ttl != null && _ttl.Parent is UIElement && ((UIElement)_ttl.Parent).IsMouseOver) return;
+        if (_ttl != null && _ttl.Parent is UIElement titleArea && titleArea.IsMouseOver) return;
         HideMenu();
     }
     /// <summary>
